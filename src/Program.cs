@@ -26,7 +26,7 @@ static class Program {
     static string LocalDbPath = Path.Combine(DataDir, "local_db.json");
     static string SyncQueuePath = Path.Combine(DataDir, "sync_queue.json");
     
-    static string CloudUrl = "https://community-cloud.example";
+    static string CloudUrl = Environment.GetEnvironmentVariable("NORTETO_CLOUD_URL") ?? "https://community-cloud.example";
     static int LocalPort = 19840;
     static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
     static readonly object DbLock = new object();
@@ -87,7 +87,13 @@ static class Program {
             using (var fileStream = File.Create(zipPath)) {
                 stream.CopyTo(fileStream);
             }
-            ZipFile.ExtractToDirectory(zipPath, InstallDir, overwriteFiles: true);
+            using (var zip = ZipFile.OpenRead(zipPath)) {
+                foreach (var entry in zip.Entries) {
+                    string dest = Path.Combine(InstallDir, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    if (entry.Name.Length > 0) entry.ExtractToFile(dest, overwrite: true);
+                }
+            }
             File.Delete(zipPath);
         }
 
