@@ -57,11 +57,9 @@ namespace Microsoft.Web.WebView2.WinForms {
         public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment) {
-            if (CoreWebView2 == null) {
-                var view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, BackColor = DefaultBackgroundColor, ForeColor = Color.White };
-                Controls.Add(view);
-                CoreWebView2 = new CoreWebView2(view);
-            }
+            var view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, BackColor = DefaultBackgroundColor, ForeColor = Color.White };
+            Controls.Add(view);
+            CoreWebView2 = new CoreWebView2(view);
             return Task.CompletedTask;
         }
     }

@@ -57,8 +57,8 @@ public sealed class ProgramRun : IDisposable {
         process.WaitForExit();
     }
 
-    public static void WaitFor(Func<bool> condition, string what, int seconds = 40) {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
+    public static void WaitFor(Func<bool> condition, string what) {
+        var until = DateTime.UtcNow.AddSeconds(40);
         while (!Try(condition)) {
             if (DateTime.UtcNow > until) throw new TimeoutException("Timed out waiting for " + what);
             Thread.Sleep(250);
