@@ -173,7 +173,7 @@ oLink2.IconLocation = ""{iconFile},0""
 oLink2.Save
 ";
             string tempVbs = Path.Combine(InstallDir, "create_shortcuts.vbs");
-            File.WriteAllText(tempVbs, vbsCode, System.Text.Encoding.ASCII);
+            File.WriteAllText(tempVbs, vbsCode, System.Text.Encoding.Unicode);
             
             var startInfo = new ProcessStartInfo {
                 FileName = "wscript.exe",
@@ -260,7 +260,15 @@ oLink2.Save
         var req = ctx.Request;
         var res = ctx.Response;
         
-        res.AddHeader("Access-Control-Allow-Origin", "*");
+        // Only the app's own pages may call the local server
+        string appOrigin = $"http://127.0.0.1:{LocalPort}";
+        string? origin = req.Headers["Origin"];
+        if (origin != null && origin != appOrigin) {
+            res.StatusCode = 403;
+            res.Close();
+            return;
+        }
+        res.AddHeader("Access-Control-Allow-Origin", appOrigin);
         res.AddHeader("Access-Control-Allow-Methods", "GET, POST, PUT, DELETE, OPTIONS");
         res.AddHeader("Access-Control-Allow-Headers", "Content-Type, Authorization");
         
@@ -302,7 +310,7 @@ oLink2.Save
                     lock (DbLock) { dbNode = JsonNode.Parse(File.ReadAllText(LocalDbPath)); }
                     
                     var user = dbNode?["users"]?[phone];
-                    if (user != null && user["response"] != null) {
+                    if (user != null && user["response"] != null && pass != null && user["password"]?.ToString() == pass) {
                         WriteTextResponse(res, 200, "application/json", user["response"]!.ToJsonString());
                         return;
                     }
@@ -348,14 +356,14 @@ oLink2.Save
                     Content = new StringContent(bodyStr, Encoding.UTF8, "application/json")
                 };
                 var cloudResp = await Http.SendAsync(request);
-                if (cloudResp.IsSuccessStatusCode) {
+                if ((int)cloudResp.StatusCode < 500) { // accepted, or rejected by the cloud itself
                     string data = await cloudResp.Content.ReadAsStringAsync();
-                    WriteTextResponse(res, 200, "application/json", data);
+                    WriteTextResponse(res, cloudResp.IsSuccessStatusCode ? 200 : (int)cloudResp.StatusCode, "application/json", data);
                     return;
                 }
             } catch {}
 
-            // Cloud Unreachable! Enqueue locally and return success!
+            // Cloud Unreachable or failing! Enqueue locally and return success!
             lock (DbLock) {
                 var queue = JsonNode.Parse(File.ReadAllText(SyncQueuePath))?.AsArray() ?? new JsonArray();
                 queue.Add(new JsonObject {
@@ -456,15 +464,16 @@ oLink2.Save
                 
                 _webView.CoreWebView2.NewWindowRequested += (sender, args) => {
                     args.Handled = true;
-                    if (args.Uri.Contains("whatsapp.com") || args.Uri.Contains("wa.me")) {
+                    if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var link) && (link.Scheme == Uri.UriSchemeHttps || link.Scheme == Uri.UriSchemeHttp) && (link.Host == "wa.me" || link.Host == "whatsapp.com" || link.Host.EndsWith(".whatsapp.com"))) {
                         Process.Start(new ProcessStartInfo { FileName = args.Uri, UseShellExecute = true });
                     } else {
                         _webView.CoreWebView2.Navigate(args.Uri);
                     }
                 };
 
-                // DO NOT PRE-LOGIN! USER MUST SEE LOGIN PAGE CLEANLY FIRST!
-                await _webView.CoreWebView2.ExecuteScriptAsync("localStorage.removeItem('norteto_active_user'); sessionStorage.removeItem('norteto_active_user');");
+                // DO NOT PRE-LOGIN! USER MUST SEE LOGIN PAGE CLEANLY FIRST! (cleared in the app's first page, before its own scripts)
+                string clearUserScript = await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("localStorage.removeItem('norteto_active_user'); sessionStorage.removeItem('norteto_active_user');");
+                _webView.CoreWebView2.NavigationCompleted += (sender, args) => _webView.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(clearUserScript);
 
                 _webView.CoreWebView2.Navigate($"http://127.0.0.1:{LocalPort}/");
             } catch (Exception ex) {

@@ -24,6 +24,9 @@ namespace Microsoft.Web.WebView2.Core {
         public bool Handled { get; set; }
     }
 
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs {
+    }
+
     public class CoreWebView2 {
         static readonly HttpClient Http = new HttpClient();
         readonly TextBox _view;
@@ -35,9 +38,16 @@ namespace Microsoft.Web.WebView2.Core {
         // Raised by a page's window.open in the real engine; this stand-in runs no page scripts.
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
 
-        public Task<string> ExecuteScriptAsync(string javaScript) {
-            return Task.FromResult("null");
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+
+        // This stand-in runs no page scripts: it only hands out an id for each one.
+        int _scripts;
+
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) {
+            return Task.FromResult((++_scripts).ToString());
         }
+
+        public void RemoveScriptToExecuteOnDocumentCreated(string id) { }
 
         public async void Navigate(string uri) {
             try {
@@ -45,6 +55,7 @@ namespace Microsoft.Web.WebView2.Core {
             } catch (Exception ex) {
                 _view.Text = ex.Message;
             }
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
         }
     }
 }

@@ -86,8 +86,12 @@ public class JobTests(ProgramRun run) : IClassFixture<ProgramRun> {
         }
         var response = await Http.SendAsync(new HttpRequestMessage(HttpMethod.Options, Local + "/api/erp/login"));
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-        Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal(Local, response.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Equal("GET, POST, PUT, DELETE, OPTIONS", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+        var foreign = new HttpRequestMessage(HttpMethod.Post, Local + "/api/erp/payments") { Content = new StringContent("{\"amount\":1}") };
+        foreign.Headers.Add("Origin", "http://example.test");
+        Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(foreign)).StatusCode);
     }
 
     [Fact]
@@ -100,9 +104,12 @@ public class JobTests(ProgramRun run) : IClassFixture<ProgramRun> {
         Assert.NotEqual((string?)stored["token"], (string?)answer["token"]);
 
         using (run.CloudDown()) {
-            var offline = await Send("POST", Local + "/api/erp/login", "{\"phone\":\" 0700111222 \",\"password\":\"anything\"}");
+            var offline = await Send("POST", Local + "/api/erp/login", "{\"phone\":\" 0700111222 \",\"password\":\"amina-pass\"}");
             Assert.Equal(HttpStatusCode.OK, offline.Status);
             Assert.True(JsonNode.DeepEquals(stored, JsonNode.Parse(offline.Body)));
+
+            var wrong = await Send("POST", Local + "/api/erp/login", "{\"phone\":\"0700111222\",\"password\":\"anything\"}");
+            Assert.Equal(HttpStatusCode.Unauthorized, wrong.Status);
 
             var unknown = await Send("POST", Local + "/api/erp/login", "{\"phone\":\"0799000000\",\"password\":\"x\"}");
             Assert.Equal((HttpStatusCode.Unauthorized, "application/json", "{\"message\":\"Invalid mobile number or password.\"}"), unknown);
@@ -125,6 +132,8 @@ public class JobTests(ProgramRun run) : IClassFixture<ProgramRun> {
     public async Task Writes_GoToTheCloudElseIntoTheSyncQueue() {
         Assert.Equal("{\"success\":true}", (await Send("POST", Local + "/api/erp/payments", "{\"amount\":500}")).Body);
         Assert.Equal("[{\"amount\":500}]", (await Send("GET", run.CloudUrl + "/api/erp/payments")).Body);
+        Assert.Equal((HttpStatusCode.BadRequest, "application/json", "{\"message\":\"Body must be JSON.\"}"), await Send("POST", Local + "/api/erp/notes", "not json"));
+        Assert.DoesNotContain(Queue(), e => (string?)e!["path"] == "/api/erp/notes");
 
         using (run.CloudDown()) {
             var queued = JsonNode.Parse((await Send("PUT", Local + "/api/erp/profile?id=7", "{\"name\":\"Amina\"}")).Body)!;
