@@ -363,7 +363,7 @@ oLink2.Save
                 }
             } catch {}
 
-            // Cloud Unreachable or failing! Enqueue locally and return success!
+            // Cloud Unreachable! Enqueue locally and return success!
             lock (DbLock) {
                 var queue = JsonNode.Parse(File.ReadAllText(SyncQueuePath))?.AsArray() ?? new JsonArray();
                 queue.Add(new JsonObject {
@@ -471,7 +471,7 @@ oLink2.Save
                     }
                 };
 
-                // DO NOT PRE-LOGIN! USER MUST SEE LOGIN PAGE CLEANLY FIRST! (cleared in the app's first page, before its own scripts)
+                // DO NOT PRE-LOGIN! USER MUST SEE LOGIN PAGE CLEANLY FIRST!
                 string clearUserScript = await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("localStorage.removeItem('norteto_active_user'); sessionStorage.removeItem('norteto_active_user');");
                 _webView.CoreWebView2.NavigationCompleted += (sender, args) => _webView.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(clearUserScript);
 
