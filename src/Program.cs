@@ -173,7 +173,7 @@ oLink2.IconLocation = ""{iconFile},0""
 oLink2.Save
 ";
             string tempVbs = Path.Combine(InstallDir, "create_shortcuts.vbs");
-            File.WriteAllText(tempVbs, vbsCode, System.Text.Encoding.Unicode);
+            File.WriteAllText(tempVbs, vbsCode, Encoding.Unicode);
             
             var startInfo = new ProcessStartInfo {
                 FileName = "wscript.exe",
